@@ -79,7 +79,7 @@ public sealed class MainForm : Form
         Deactivate += (_, _) => AppVisibility.LeaveForeground();
 
         RefreshUi();
-        _ = _updateService.CheckForUpdatesAsync(isAutomatic: true);
+        _ = _updateService.CheckForUpdatesAsync(manual: false);
 
         if (!string.IsNullOrWhiteSpace(deepLink))
         {
@@ -190,7 +190,7 @@ public sealed class MainForm : Form
     {
         if (inForeground)
         {
-            _ = _updateService.CheckForUpdatesAsync(isAutomatic: false);
+            _ = _updateService.CheckForUpdatesAsync(manual: true);
         }
     }
 

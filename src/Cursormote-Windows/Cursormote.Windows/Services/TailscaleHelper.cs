@@ -14,8 +14,8 @@ public static class TailscaleHelper
     public static bool IsTailscaleHost(string host)
     {
         var h = host.ToLowerInvariant()
-            .Replace("http://", "", StringComparison.Ordinal)
-            .Replace("https://", "", StringComparison.Ordinal)
+            .Replace("http://", "")
+            .Replace("https://", "")
             .Split(':')[0];
         if (h.EndsWith(".ts.net", StringComparison.Ordinal))
             return true;

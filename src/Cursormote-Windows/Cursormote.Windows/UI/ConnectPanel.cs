@@ -87,6 +87,7 @@ public sealed class ConnectPanel : UserControl
         };
 
         BackColor = Color.Black;
+        ForeColor = Color.White;
         Dock = DockStyle.Fill;
 
         _scanBtn.FlatAppearance.BorderSize = 0;

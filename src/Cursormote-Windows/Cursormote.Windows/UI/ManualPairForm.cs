@@ -8,8 +8,8 @@ public sealed class ManualPairForm : Form
     public string Host => _host.Text.Trim();
     public string Code => _code.Text.Trim();
 
-    private readonly TextBox _host = new() { Width = 280, PlaceholderText = "pc-hostname:3847" };
-    private readonly TextBox _code = new() { Width = 280, PlaceholderText = "6-digit code" };
+    private readonly TextBox _host = new() { Width = 280 };
+    private readonly TextBox _code = new() { Width = 280 };
 
     public ManualPairForm(string? defaultHost = null)
     {

@@ -162,8 +162,8 @@ public sealed class UpdateService
             response.EnsureSuccessStatusCode();
 
             var total = response.Content.Headers.ContentLength ?? -1;
-            await using var stream = await response.Content.ReadAsStreamAsync(ct);
-            await using var file = File.Create(dest);
+            using var stream = await response.Content.ReadAsStreamAsync(ct);
+            using var file = File.Create(dest);
 
             var buffer = new byte[81920];
             long read = 0;
