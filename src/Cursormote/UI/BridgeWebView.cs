@@ -34,6 +34,11 @@ public sealed class BridgeWebView : UserControl
 
     public void LoadSession(string serverUrl, string authToken)
     {
+        if (serverUrl == _serverUrl && authToken == _authToken)
+        {
+            return;
+        }
+
         _serverUrl = serverUrl;
         _authToken = authToken;
         if (_webView.CoreWebView2 is not null)
@@ -70,6 +75,8 @@ public sealed class BridgeWebView : UserControl
             {
                 if (e.IsSuccess)
                 {
+                    _lastStatus = null; // a new document has no state yet
+                    PushStateIfNeeded();
                     return;
                 }
 
@@ -117,6 +124,12 @@ public sealed class BridgeWebView : UserControl
 
     private void PushStateIfNeeded()
     {
+        if (InvokeRequired)
+        {
+            BeginInvoke(PushStateIfNeeded);
+            return;
+        }
+
         if (_webView.CoreWebView2 is not { } core)
         {
             return;
@@ -170,12 +183,12 @@ public sealed class BridgeWebView : UserControl
                 case "emitCommand":
                     var event_ = root.GetProperty("event").GetString() ?? "";
                     var data = root.TryGetProperty("dataJson", out var dataEl) ? dataEl.GetString() ?? "{}" : "{}";
-                    BridgeConnectionManager.Instance.HandleBridgeCommand(event_, data, (ok, err) =>
+                    BridgeConnectionManager.Instance.HandleBridgeCommand(event_, data, (ok, err) => BeginInvoke(() =>
                     {
                         var errJson = JsonSerializer.Serialize(err ?? "");
                         _ = _webView.CoreWebView2?.ExecuteScriptAsync(
                             $"window.CurzordroidCommandResult?.({(ok ? "true" : "false")}, {errJson});");
-                    });
+                    }));
                     break;
                 case "setAutoUpdate":
                     if (root.TryGetProperty("enabled", out var enabledEl))
