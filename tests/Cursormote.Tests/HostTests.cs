@@ -4,6 +4,7 @@ using Xunit;
 
 namespace Cursormote.Tests;
 
+[Collection("serial")]
 public sealed class HostTests
 {
     [Fact]

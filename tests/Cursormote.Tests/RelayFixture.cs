@@ -29,7 +29,8 @@ public sealed class RelayFixture : IDisposable
         start.EnvironmentVariables["CURSORMOTE_RELAY_PORT"] = port.ToString();
         start.EnvironmentVariables["CURSORMOTE_RELAY_CODE"] = Code;
         start.EnvironmentVariables["CURSORMOTE_RELAY_TOKEN"] = Token;
-        start.EnvironmentVariables["CURSORMOTE_RELAY_QR"] = Path.Combine(Path.GetTempPath(), $"cursormote-qr-{port}.png");
+        QrPath = Path.Combine(Path.GetTempPath(), $"cursormote-qr-{port}.png");
+        start.EnvironmentVariables["CURSORMOTE_RELAY_QR"] = QrPath;
         _relay = Process.Start(start)!;
         string? line;
         while ((line = _relay.StandardOutput.ReadLine()) != null && !line.StartsWith("Pairing QR"))
@@ -39,6 +40,8 @@ public sealed class RelayFixture : IDisposable
     }
 
     public string Host { get; }
+
+    public string QrPath { get; }
 
     public static string RepoRoot
     {
@@ -70,7 +73,7 @@ public sealed class RelayFixture : IDisposable
     }
 }
 
-[CollectionDefinition("relay")]
-public sealed class RelayCollection : ICollectionFixture<RelayFixture>
+[CollectionDefinition("serial")]
+public sealed class SerialCollection : ICollectionFixture<RelayFixture>
 {
 }

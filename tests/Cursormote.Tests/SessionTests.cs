@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Cursormote.Tests;
 
-[Collection("relay")]
+[Collection("serial")]
 public sealed class SessionTests(RelayFixture relay)
 {
     private static readonly BridgeConnectionManager Bridge = BridgeConnectionManager.Instance;

@@ -7,7 +7,8 @@ namespace Cursormote.Services;
 
 public sealed class UpdateService
 {
-    public const string VersionManifestUrl = "https://updates.example/downloads/version.json";
+    public static string VersionManifestUrl =>
+        Environment.GetEnvironmentVariable("CURSORMOTE_UPDATE_MANIFEST") ?? "https://updates.example/downloads/version.json";
 
     readonly TimeSpan _checkInterval = TimeSpan.FromMinutes(15);
     DateTime _lastCheck = DateTime.MinValue;
