@@ -25,7 +25,7 @@ public sealed class AppTests(RelayFixture relay)
         var states = app.Count(NativeState);
         app.PostFromPage(Command("command:composer_action", "{\"action\":\"model\",\"id\":\"model-b\"}"));
         app.WaitForOutput("window.CurzordroidCommandResult?.(true, \"\");");
-        app.WaitForOutput("model-b", 1);
+        app.WaitForOutput("model-b");
         Assert.True(app.Count(NativeState) > states);
 
         app.PostFromPage(Command("command:switch_window", "{\"windowId\":\"win-9\"}"));

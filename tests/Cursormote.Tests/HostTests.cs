@@ -30,27 +30,16 @@ public sealed class HostTests
     [Fact]
     public void PairedHostIsSavedAndLoaded()
     {
-        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Cursormote", "settings.json");
-        var before = File.Exists(file) ? File.ReadAllText(file) : null;
-        try
-        {
-            new SettingsStore { AutoUpdateEnabled = false }.SavePairedHost(" desk.tail1234.ts.net:3847 ", " token-1 ");
+        using var saved = new SavedSettings();
+        new SettingsStore { AutoUpdateEnabled = false }.SavePairedHost(" desk.tail1234.ts.net:3847 ", " token-1 ");
 
-            var loaded = SettingsStore.Load();
-            Assert.Equal("desk.tail1234.ts.net:3847", loaded.ServerUrl);
-            Assert.Equal("token-1", loaded.AuthToken);
-            Assert.Equal("desk.tail1234.ts.net", loaded.Config.PcHostname);
-            Assert.False(loaded.AutoUpdateEnabled);
+        var loaded = SettingsStore.Load();
+        Assert.Equal("desk.tail1234.ts.net:3847", loaded.ServerUrl);
+        Assert.Equal("token-1", loaded.AuthToken);
+        Assert.Equal("desk.tail1234.ts.net", loaded.Config.PcHostname);
+        Assert.False(loaded.AutoUpdateEnabled);
 
-            File.WriteAllText(file, "{ broken");
-            Assert.Equal("", SettingsStore.Load().ServerUrl);
-        }
-        finally
-        {
-            if (before is null)
-                File.Delete(file);
-            else
-                File.WriteAllText(file, before);
-        }
+        File.WriteAllText(SavedSettings.Path, "{ broken");
+        Assert.Equal("", SettingsStore.Load().ServerUrl);
     }
 }

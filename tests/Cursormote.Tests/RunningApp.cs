@@ -9,7 +9,7 @@ using Xunit;
 namespace Cursormote.Tests;
 
 /// <summary>
-/// One run of the program: MainForm on its own UI thread as Program.Main runs it, the page's messages fed to the
+/// One run of the program: MainForm on a UI thread as Program.Main runs it, the page's messages fed to the
 /// WebView2 stand-in's standard input and its output read back; the saved settings are restored at the end.
 /// </summary>
 public sealed class RunningApp : IDisposable
@@ -18,7 +18,7 @@ public sealed class RunningApp : IDisposable
     private readonly Output _output = new();
     private readonly TextReader _consoleIn = Console.In;
     private readonly TextWriter _consoleOut = Console.Out;
-    private readonly string? _settings = File.Exists(SettingsPath) ? File.ReadAllText(SettingsPath) : null;
+    private readonly SavedSettings _settings = new();
     private readonly ManualResetEventSlim _ended = new();
     private MainForm? _form;
 
@@ -54,9 +54,6 @@ public sealed class RunningApp : IDisposable
         return runs;
     }
 
-    public static string SettingsPath { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Cursormote", "settings.json");
-
     public MainForm Form => _form!;
 
     public void PostFromPage(string json) => _input.Lines.Add(json);
@@ -70,8 +67,8 @@ public sealed class RunningApp : IDisposable
         return count;
     }
 
-    public void WaitForOutput(string text, int times = 1) =>
-        RelayFixture.WaitFor(() => Count(text) >= times, $"{text} in the program's output:\n{_output}");
+    public void WaitForOutput(string text) =>
+        RelayFixture.WaitFor(() => Count(text) > 0, $"{text} in the program's output:\n{_output}");
 
     public T OnUi<T>(Func<T> action) => (T)Form.Invoke(action);
 
@@ -92,10 +89,7 @@ public sealed class RunningApp : IDisposable
         // Each run is a process of its own: forget this run's handlers of process-wide events.
         typeof(ToastNotificationManagerCompat).GetField("OnActivated", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
         typeof(AppVisibility).GetField("Changed", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
-        if (_settings is null)
-            File.Delete(SettingsPath);
-        else
-            File.WriteAllText(SettingsPath, _settings);
+        _settings.Dispose();
     }
 
     private sealed class PageInput : TextReader
@@ -135,5 +129,22 @@ public sealed class RunningApp : IDisposable
         {
             lock (_text) return _text.ToString();
         }
+    }
+}
+
+/// <summary>Keeps the user's settings.json as it was before a test that saves a paired host.</summary>
+public sealed class SavedSettings : IDisposable
+{
+    public static readonly string Path = System.IO.Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Cursormote", "settings.json");
+
+    private readonly string? _before = File.Exists(Path) ? File.ReadAllText(Path) : null;
+
+    public void Dispose()
+    {
+        if (_before is null)
+            File.Delete(Path);
+        else
+            File.WriteAllText(Path, _before);
     }
 }
