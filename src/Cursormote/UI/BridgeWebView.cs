@@ -80,6 +80,7 @@ public sealed class BridgeWebView : UserControl
                     return;
                 }
 
+                _serverUrl = ""; // load the session again on the next refresh
                 ShowLoadError(e.WebErrorStatus.ToString());
             };
 
