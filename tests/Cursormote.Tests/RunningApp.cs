@@ -21,6 +21,7 @@ public sealed class RunningApp : IDisposable
     private readonly SavedSettings _settings = new();
     private readonly ManualResetEventSlim _ended = new();
     private MainForm? _form;
+    private SynchronizationContext? _ui;
 
     public RunningApp(Func<MainForm> createForm)
     {
@@ -29,7 +30,9 @@ public sealed class RunningApp : IDisposable
         var shown = new ManualResetEventSlim();
         Runs.Add(() =>
         {
+            SynchronizationContext.SetSynchronizationContext(null); // as at a process's start: WinForms installs its own
             _form = createForm();
+            _ui = SynchronizationContext.Current;
             _form.Shown += (_, _) => shown.Set();
             Application.Run(_form);
             _form.Dispose();
@@ -70,17 +73,22 @@ public sealed class RunningApp : IDisposable
     public void WaitForOutput(string text) =>
         RelayFixture.WaitFor(() => Count(text) > 0, $"{text} in the program's output:\n{_output}");
 
-    public T OnUi<T>(Func<T> action) => (T)Form.Invoke(action);
+    public T OnUi<T>(Func<T> action)
+    {
+        T result = default!;
+        _ui!.Send(_ => result = action(), null);
+        return result;
+    }
 
     public void Click(Control root, string buttonText) =>
-        Form.BeginInvoke(() => Find<Button>(root).First(b => b.Text == buttonText).PerformClick());
+        _ui!.Post(_ => Find<Button>(root).First(b => b.Text == buttonText).PerformClick(), null);
 
     public static IEnumerable<T> Find<T>(Control root) where T : Control =>
         root.Controls.Cast<Control>().SelectMany(c => c is T t ? new[] { t }.Concat(Find<T>(c)) : Find<T>(c));
 
     public void Dispose()
     {
-        Form.BeginInvoke(Application.ExitThread);
+        _ui!.Post(_ => Application.ExitThread(), null);
         _ended.Wait(TimeSpan.FromSeconds(10));
         BridgeConnectionManager.Instance.Disconnect();
         _input.Lines.CompleteAdding();

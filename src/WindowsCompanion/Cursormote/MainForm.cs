@@ -79,6 +79,7 @@ public sealed class MainForm : Form
         Deactivate += (_, _) => AppVisibility.LeaveForeground();
 
         RefreshUi();
+        _ = Handle; // created here, so events from other threads can marshal to this thread from now on
         _ = _updateService.CheckForUpdatesAsync(manual: false);
 
         if (!string.IsNullOrWhiteSpace(deepLink))
