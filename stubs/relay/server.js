@@ -1,11 +1,12 @@
 // Stand-in for the host PC's relay server (the scripts\start-all.bat side, which commands Cursor; not in this repo).
 // Listens on 127.0.0.1 (port 3847 unless CURSORMOTE_RELAY_PORT names another). The pairing code and the token are
-// random unless CURSORMOTE_RELAY_CODE / CURSORMOTE_RELAY_TOKEN give them. It prints the code, the token and the
-// pair / connect links, and writes the pair link as a QR PNG (pair-qr.png, or CURSORMOTE_RELAY_QR).
+// random unless CURSORMOTE_RELAY_CODE / CURSORMOTE_RELAY_TOKEN give them; the token is kept in .token. It prints
+// the code, the token and the pair / connect links, and writes the pair link as a QR PNG (pair-qr.png, or CURSORMOTE_RELAY_QR).
 // Serves POST /pair/exchange, GET /app and Socket.IO (token in the handshake auth). It keeps one Cursor state,
 // sends state:full on connect and state:patch after each change, and applies each command with an ack.
 const http = require('http');
 const crypto = require('crypto');
+const fs = require('fs');
 const path = require('path');
 const { Server } = require('socket.io');
 const QRCode = require('qrcode');
@@ -13,7 +14,9 @@ const QRCode = require('qrcode');
 const port = Number(process.env.CURSORMOTE_RELAY_PORT || 3847);
 const host = `127.0.0.1:${port}`;
 const code = process.env.CURSORMOTE_RELAY_CODE || String(crypto.randomInt(100000, 1000000));
-const token = process.env.CURSORMOTE_RELAY_TOKEN || crypto.randomBytes(16).toString('hex');
+const tokenFile = path.join(__dirname, '.token'); // kept, so that a saved pairing outlives a restart
+if (!fs.existsSync(tokenFile)) fs.writeFileSync(tokenFile, crypto.randomBytes(16).toString('hex'));
+const token = process.env.CURSORMOTE_RELAY_TOKEN || fs.readFileSync(tokenFile, 'utf8').trim();
 const qrPath = process.env.CURSORMOTE_RELAY_QR || path.join(__dirname, 'pair-qr.png');
 
 const workspaceSection = 'Workspace';
