@@ -28,7 +28,7 @@ namespace Microsoft.Web.WebView2.WinForms
             return Task.CompletedTask;
         }
 
-        internal void Show(string line)
+        internal void Display(string line)
         {
             Console.WriteLine("[webview] " + line);
             _log.AppendText(line + Environment.NewLine);
@@ -121,24 +121,24 @@ namespace Microsoft.Web.WebView2.Core
         public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string script)
         {
             UiThread(script);
-            _control.Show($"document script added ({script.Length} chars)");
+            _control.Display($"document script added ({script.Length} chars)");
             return Task.FromResult(Guid.NewGuid().ToString());
         }
 
         public Task<string> ExecuteScriptAsync(string script)
         {
-            _control.Show("script: " + UiThread(script));
+            _control.Display("script: " + UiThread(script));
             return Task.FromResult("null");
         }
 
         public void Navigate(string uri)
         {
-            _control.Show("navigate: " + UiThread(uri));
+            _control.Display("navigate: " + UiThread(uri));
             _ = FetchAsync(uri);
         }
 
         public void NavigateToString(string html) =>
-            _control.Show("page: " + Regex.Replace(Regex.Replace(UiThread(html), "<[^>]+>", " "), @"\s+", " ").Trim());
+            _control.Display("page: " + Regex.Replace(Regex.Replace(UiThread(html), "<[^>]+>", " "), @"\s+", " ").Trim());
 
         private async Task FetchAsync(string uri)
         {
@@ -162,7 +162,7 @@ namespace Microsoft.Web.WebView2.Core
 
             OnUiThread(() =>
             {
-                _control.Show("navigation: " + text);
+                _control.Display("navigation: " + text);
                 NavigationCompleted?.Invoke(this, result);
             });
         }
