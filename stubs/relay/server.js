@@ -177,10 +177,6 @@ const commands = {
     if (!pending) return 'Nothing to approve';
     finish(true);
   },
-  'command:approve_all'() {
-    if (!pending) return 'Nothing to approve';
-    finish(true);
-  },
   'command:reject'() {
     if (!pending) return 'Nothing to reject';
     finish(false);
@@ -218,6 +214,8 @@ const commands = {
     return moveChat(data, pinnedSection, workspaceSection);
   },
 };
+
+commands['command:approve_all'] = commands['command:approve'];
 
 function moveChat(data, fromName, toName) {
   const chat = findChat(data.tabTitle, data.chatId);

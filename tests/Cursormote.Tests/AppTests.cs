@@ -9,6 +9,7 @@ namespace Cursormote.Tests;
 public sealed class AppTests(RelayFixture relay)
 {
     private const string NativeState = "window.CurzordroidNativeState?.(";
+    private const string SocketConnected = "window.CurzordroidNativeSocketStatus?.('CONNECTED');";
     private static readonly BridgeConnectionManager Bridge = BridgeConnectionManager.Instance;
 
     private static string Command(string eventName, string dataJson) =>
@@ -18,7 +19,7 @@ public sealed class AppTests(RelayFixture relay)
     public void PairLinkConnectsAndThePageGetsStateAndAcksUntilItDisconnects()
     {
         using var app = new RunningApp(() => new MainForm(new SettingsStore(), $"curzordroid://pair?host={relay.Host}&code={RelayFixture.Code}"));
-        app.WaitForOutput("window.CurzordroidNativeSocketStatus?.('CONNECTED');");
+        app.WaitForOutput(SocketConnected);
         app.WaitForOutput(NativeState);
         Assert.Equal(RelayFixture.Token, SettingsStore.Load().AuthToken);
 
@@ -45,7 +46,7 @@ public sealed class AppTests(RelayFixture relay)
             new SettingsStore().SavePairedHost(relay.Host, RelayFixture.Token);
             return new MainForm(SettingsStore.Load());
         });
-        app.WaitForOutput("window.CurzordroidNativeSocketStatus?.('CONNECTED');");
+        app.WaitForOutput(SocketConnected);
         Assert.True(Bridge.IsConnected);
     }
 
@@ -57,7 +58,7 @@ public sealed class AppTests(RelayFixture relay)
         {
             using var app = new RunningApp(() => new MainForm(new SettingsStore()));
             app.Click(app.Form, "Scan QR to Start");
-            app.WaitForOutput("window.CurzordroidNativeSocketStatus?.('CONNECTED');");
+            app.WaitForOutput(SocketConnected);
             Assert.Equal(relay.Host, SettingsStore.Load().ServerUrl);
         }
         finally
@@ -70,7 +71,7 @@ public sealed class AppTests(RelayFixture relay)
     public void BackgroundToastsApproveAndRejectOnTheRelay()
     {
         using var app = new RunningApp(() => new MainForm(new SettingsStore(), $"curzordroid://connect?host={relay.Host}&token={RelayFixture.Token}"));
-        app.WaitForOutput("window.CurzordroidNativeSocketStatus?.('CONNECTED');");
+        app.WaitForOutput(SocketConnected);
 
         app.PostFromPage(Command("command:send_message", "{\"text\":\"build it\"}"));
         app.WaitForOutput("[toast approval] Action required — webshop | Waiting for approval: echo \"build it\" [Approve] [Reject] [View]");
@@ -90,7 +91,7 @@ public sealed class AppTests(RelayFixture relay)
         using var server = new UpdateServer(UpdateServiceTests.NewerManifest);
         using var app = new RunningApp(() => new MainForm(new SettingsStore(), $"curzordroid://connect?host={relay.Host}&token={RelayFixture.Token}"));
         RelayFixture.WaitFor(() => server.ManifestRequests == 1, "the check at start");
-        app.WaitForOutput("window.CurzordroidNativeSocketStatus?.('CONNECTED');");
+        app.WaitForOutput(SocketConnected);
 
         app.PostFromPage("{\"action\":\"checkForUpdate\"}");
         app.WaitForOutput("window.CurzordroidUpdateResult?.({\"status\":\"available\",\"version\":\"1.1.0\",\"code\":10100,\"notes\":\"Dark theme\"});");
