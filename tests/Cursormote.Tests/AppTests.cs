@@ -97,6 +97,10 @@ public sealed class AppTests(RelayFixture relay)
         app.WaitForOutput("window.CurzordroidUpdateResult?.({\"status\":\"available\",\"version\":\"1.1.0\",\"code\":10100,\"notes\":\"Dark theme\"});");
         app.PostFromPage("{\"action\":\"downloadUpdate\"}");
         app.WaitForOutput("window.CurzordroidUpdateResult?.({\"status\":\"ready\"});");
+
+        app.PostFromPage("{\"action\":\"setAutoUpdate\",\"enabled\":false}");
+        RelayFixture.WaitFor(() => !SettingsStore.Load().AutoUpdateEnabled, "the auto-update choice in settings.json");
+        Assert.Equal(RelayFixture.Token, SettingsStore.Load().AuthToken);
     }
 
     private static IEnumerable<Form> Toasts() => Application.OpenForms.Cast<Form>().Where(f => f.Text == "Cursormote notification");

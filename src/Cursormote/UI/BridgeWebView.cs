@@ -18,6 +18,7 @@ public sealed class BridgeWebView : UserControl
     private readonly UpdateService _updateService;
 
     public event Action? DisconnectRequested;
+    public event Action<bool>? AutoUpdateChanged;
 
     public BridgeWebView(UpdateService updateService)
     {
@@ -195,6 +196,7 @@ public sealed class BridgeWebView : UserControl
                     if (root.TryGetProperty("enabled", out var enabledEl))
                     {
                         _updateService.AutoUpdateEnabled = enabledEl.GetBoolean();
+                        AutoUpdateChanged?.Invoke(_updateService.AutoUpdateEnabled);
                     }
 
                     break;

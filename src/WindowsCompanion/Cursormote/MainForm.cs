@@ -34,6 +34,11 @@ public sealed class MainForm : Form
         _connectPanel = new ConnectPanel { Visible = true };
         _webView = new BridgeWebView(_updateService) { Visible = false, Dock = DockStyle.Fill };
         _webView.DisconnectRequested += Disconnect;
+        _webView.AutoUpdateChanged += enabled =>
+        {
+            _settings.AutoUpdateEnabled = enabled;
+            _settings.Save();
+        };
         _connectPanel.ScanQrRequested += OnScanQr;
         _connectPanel.ManualPairRequested += OnManualPair;
         _connectPanel.QuickReconnectRequested += QuickReconnect;
