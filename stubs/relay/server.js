@@ -49,7 +49,7 @@ const state = {
     { id: 'sec-pinned', name: pinnedSection, type: 'pinned', expanded: true, chats: [] },
     { id: 'sec-workspace', name: workspaceSection, type: 'workspace', expanded: true, chats: [] },
   ],
-  followUpQueue: { count: 0, items: [], options: [{ id: 'send-now', label: 'Send now' }] },
+  followUpQueue: null, // Cursor shows the follow-up queue only while it holds follow-ups
   pendingApprovalCount: 0,
   workingCount: 0,
   terminalCount: 1,
@@ -140,6 +140,10 @@ function finish(approved) {
   state.agentStatus = 'idle';
   state.agentActivityText = approved ? 'Task completed' : 'Rejected';
   pending = null;
+  if (approved && state.followUpQueue) { // the finished agent takes the queued follow-ups, and the queue goes
+    addMessage(chat, 'user', state.followUpQueue.items.map(item => item.text).join('\n'));
+    state.followUpQueue = null;
+  }
   events.push(['attention:cleared']);
   if (approved) events.push(['task:completed', { workspaceName: activeWindow().workspaceName, chatTitle: chat.title }]);
 }
@@ -169,6 +173,7 @@ const commands = {
   'command:queue_follow_up'(data) {
     const text = String(data.text || '').trim();
     if (!text) return 'Follow-up text is empty';
+    state.followUpQueue = state.followUpQueue || { count: 0, items: [], options: [{ id: 'send-now', label: 'Send now' }] };
     const items = state.followUpQueue.items;
     items.push({ id: `q${nextMessageId++}`, index: items.length, text });
     state.followUpQueue.count = items.length;

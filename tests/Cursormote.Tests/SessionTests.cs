@@ -46,6 +46,8 @@ public sealed class SessionTests(RelayFixture relay)
             RelayFixture.WaitFor(() => Bridge.AttentionRequired is not null, "attention:required");
             Assert.Equal(1, Bridge.AttentionRequired!.PendingApprovalCount);
             Assert.Equal("webshop", Bridge.AttentionRequired.WorkspaceName);
+            Assert.Equal((true, null), Command("command:queue_follow_up", "{\"text\":\"then lint\"}"));
+            RelayFixture.WaitFor(() => Bridge.CursorState.FollowUpQueue?.Count == 1, "the queued follow-up");
 
             var approved = new ManualResetEventSlim();
             Bridge.Approve((ok, _) => { if (ok) approved.Set(); });
@@ -53,6 +55,7 @@ public sealed class SessionTests(RelayFixture relay)
             RelayFixture.WaitFor(() => Bridge.TaskCompleted is not null && Bridge.AttentionRequired is null, "task:completed");
             Assert.Equal("Write release notes", Bridge.TaskCompleted!.ChatTitle);
             RelayFixture.WaitFor(() => Bridge.CursorState.PendingApprovalCount == 0 && Bridge.CursorState.AgentStatus == "idle", "the finished state");
+            RelayFixture.WaitFor(() => Bridge.CursorState.FollowUpQueue is null, "the follow-up queue cleared by a null in state:patch");
 
             Assert.Equal((false, "Nothing to approve"), Command("command:approve_all", "{}"));
             Assert.Equal((false, "Command not supported via native bridge: command:dance"), Command("command:dance", "not json"));

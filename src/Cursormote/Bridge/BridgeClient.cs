@@ -283,16 +283,17 @@ public sealed class BridgeClient : IDisposable
 
     // Merge a partial patch into the existing state. Lists are taken from the
     // patch only when non-empty; other fields fall back to current values when
-    // absent from the patch.
+    // absent from the patch. The patch starts from the current state, so a
+    // null activity text, running activity or follow-up queue in it clears it.
     private static CursorState MergeState(CursorState current, CursorState patch)
     {
         return current with
         {
             Connected = patch.Connected,
             AgentStatus = string.IsNullOrWhiteSpace(patch.AgentStatus) ? current.AgentStatus : patch.AgentStatus,
-            AgentActivityText = patch.AgentActivityText ?? current.AgentActivityText,
+            AgentActivityText = patch.AgentActivityText,
             // Clear runningActivity when agentStatus transitions away from "running"
-            RunningActivity = patch.RunningActivity ?? (patch.AgentStatus != "running" && !string.IsNullOrWhiteSpace(patch.AgentStatus) ? null : current.RunningActivity),
+            RunningActivity = patch.RunningActivity != current.RunningActivity ? patch.RunningActivity : (patch.AgentStatus != "running" && !string.IsNullOrWhiteSpace(patch.AgentStatus) ? null : current.RunningActivity),
             Mode = patch.Mode ?? current.Mode,
             Model = patch.Model ?? current.Model,
             Messages = patch.Messages.Count > 0 || patch.Generation != current.Generation
@@ -301,7 +302,7 @@ public sealed class BridgeClient : IDisposable
             ChatTabs = patch.ChatTabs.Count > 0 ? patch.ChatTabs : current.ChatTabs,
             ChatSessions = patch.ChatSessions.Count > 0 ? patch.ChatSessions : current.ChatSessions,
             SidebarSections = patch.SidebarSections.Count > 0 ? patch.SidebarSections : current.SidebarSections,
-            FollowUpQueue = patch.FollowUpQueue ?? current.FollowUpQueue,
+            FollowUpQueue = patch.FollowUpQueue,
             WorkspacePath = patch.WorkspacePath ?? current.WorkspacePath,
             ActiveChatTab = patch.ActiveChatTab ?? current.ActiveChatTab,
             Windows = patch.Windows.Count > 0 ? patch.Windows : current.Windows,
