@@ -64,8 +64,9 @@ public sealed class BridgeWebView : UserControl
                 e.Handled = true;
                 try
                 {
-                    System.Diagnostics.Process.Start(
-                        new System.Diagnostics.ProcessStartInfo(e.Uri) { UseShellExecute = true });
+                    if (Uri.TryCreate(e.Uri, UriKind.Absolute, out var link) && (link.Scheme == Uri.UriSchemeHttp || link.Scheme == Uri.UriSchemeHttps))
+                        System.Diagnostics.Process.Start(
+                            new System.Diagnostics.ProcessStartInfo(link.AbsoluteUri) { UseShellExecute = true });
                 }
                 catch
                 {
