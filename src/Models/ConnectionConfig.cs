@@ -1,9 +1,8 @@
 namespace Cursormote.Models;
 
-public enum ConnectionStatus
+public sealed class ConnectionConfig
 {
-    Disconnected,
-    Connecting,
-    Connected,
-    Error,
+    public string ServerUrl { get; init; } = "";
+    public string AuthToken { get; init; } = "";
+    public string PcHostname { get; init; } = "";
 }

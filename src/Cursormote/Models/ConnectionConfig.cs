@@ -1,8 +1,0 @@
-namespace Cursormote.Models;
-
-public sealed class ConnectionConfig
-{
-    public string ServerUrl { get; init; } = "";
-    public string AuthToken { get; init; } = "";
-    public string PcHostname { get; init; } = "";
-}

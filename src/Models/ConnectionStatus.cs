@@ -1,0 +1,9 @@
+namespace Cursormote.Models;
+
+public enum ConnectionStatus
+{
+    Disconnected,
+    Connecting,
+    Connected,
+    Error,
+}
