@@ -63,7 +63,7 @@ public sealed class BridgeClient : IDisposable
 
             _socket.On("state:patch", response =>
             {
-                var patch = ParseState(response.GetValue<JsonElement>(0), @partial: true);
+                var patch = ParseState(response.GetValue<JsonElement>(0), partial: true);
                 if (patch == null) return;
                 CursorState merged;
                 lock (_lock) { _currentState = MergeState(_currentState, patch); merged = _currentState; }
@@ -80,8 +80,8 @@ public sealed class BridgeClient : IDisposable
 
             _socket.On("task:completed", response =>
             {
-                var added = ParseTaskCompleted(response.GetValue<JsonElement>(0));
-                if (added != null) TaskCompleted?.Invoke(added);
+                var completed = ParseTaskCompleted(response.GetValue<JsonElement>(0));
+                if (completed != null) TaskCompleted?.Invoke(completed);
             });
 
             _socket.ConnectAsync();
@@ -219,15 +219,15 @@ public sealed class BridgeClient : IDisposable
     /// starts from the current state, so fields absent from the payload keep
     /// their current values.
     /// </summary>
-    private CursorState? ParseState(JsonElement json, bool @partial = false)
+    private CursorState? ParseState(JsonElement json, bool partial = false)
     {
         try
         {
             // Snapshot current state for partial merges
-            CursorState base_;
-            lock (_lock) { base_ = _currentState; }
+            CursorState current;
+            lock (_lock) { current = _currentState; }
 
-            var s = @partial ? base_ : new CursorState();
+            var s = partial ? current : new CursorState();
 
             if (json.TryGetProperty("connected", out var conn)) s = s with { Connected = conn.GetBoolean() };
             if (json.TryGetProperty("agentStatus", out var agentSt)) s = s with { AgentStatus = agentSt.GetString() ?? s.AgentStatus };

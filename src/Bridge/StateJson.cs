@@ -39,7 +39,7 @@ public static class StateJson
                 ? string.Join(",", state.FollowUpQueue.Items.Select(i => $"{i.Id}:{i.Text.Length}"))
                 : "",
         };
-        return string.Join('\x7c', parts);
+        return string.Join('|', parts);
     }
 
     /// <summary>Compact JSON for WebView (shorter previews, last N messages only).</summary>

@@ -184,9 +184,9 @@ public sealed class BridgeWebView : UserControl
                     DisconnectRequested?.Invoke();
                     break;
                 case "emitCommand":
-                    var event_ = root.GetProperty("event").GetString() ?? "";
+                    var eventName = root.GetProperty("event").GetString() ?? "";
                     var data = root.TryGetProperty("dataJson", out var dataEl) ? dataEl.GetString() ?? "{}" : "{}";
-                    BridgeConnectionManager.Instance.HandleBridgeCommand(event_, data, (ok, err) => BeginInvoke(() =>
+                    BridgeConnectionManager.Instance.HandleBridgeCommand(eventName, data, (ok, err) => BeginInvoke(() =>
                     {
                         var errJson = JsonSerializer.Serialize(err ?? "");
                         _ = _webView.CoreWebView2?.ExecuteScriptAsync(
