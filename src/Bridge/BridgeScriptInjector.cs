@@ -1,4 +1,4 @@
-using System.Reflection;
+using Cursormote.Services;
 
 namespace Cursormote.Bridge;
 
@@ -16,7 +16,7 @@ public static class BridgeScriptInjector
   window.CurzordroidWindows = {{
     isNativeBridge: function() {{ return true; }},
     getKeyboardInset: function() {{ return window.__curzorKeyboardInset || 0; }},
-    getAppVersion: function() {{ return '{Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "1.0.0"}'; }},
+    getAppVersion: function() {{ return '{UpdateService.CurrentVersionName}'; }},
     isAutoUpdateEnabled: function() {{ return window.__curzorAutoUpdate !== false; }},
     setAutoUpdateEnabled: function(enabled) {{
       window.__curzorAutoUpdate = !!enabled;

@@ -1,6 +1,5 @@
 namespace Cursormote.UI;
 
-using System.Reflection;
 using System.Text.Json;
 using Cursormote.Bridge;
 using Cursormote.Models;
@@ -117,9 +116,7 @@ public sealed class BridgeWebView : UserControl
             baseUrl = "http://" + baseUrl;
         }
 
-        var version = BridgeScriptInjector.BridgeScript.Length > 0
-            ? (Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "1.0.0").Replace(".", "")
-            : "100";
+        var version = UpdateService.CurrentVersionName.Replace(".", "");
 
         var escaped = Uri.EscapeDataString(authToken);
         return $"{baseUrl}/app?token={escaped}&v={version}";
