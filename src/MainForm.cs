@@ -42,7 +42,7 @@ public sealed class MainForm : Form
         _connectPanel.ScanQrRequested += OnScanQr;
         _connectPanel.ManualPairRequested += OnManualPair;
         _connectPanel.QuickReconnectRequested += QuickReconnect;
-        _connectPanel.EnableTailscaleRequested += () => Services.TailscaleHelper.OpenTailscale();
+        _connectPanel.EnableTailscaleRequested += () => TailscaleHelper.OpenTailscale();
 
         Controls.Add(_webView);
         Controls.Add(_connectPanel);
@@ -70,7 +70,7 @@ public sealed class MainForm : Form
         AppVisibility.Changed += OnVisibilityChanged;
         _updateService.Changed += () =>
         {
-            BeginInvoke(new Action(RefreshUi));
+            BeginInvoke(RefreshUi);
         };
         FormClosing += OnFormClosing;
         Activated += (_, _) =>
@@ -147,7 +147,7 @@ public sealed class MainForm : Form
 
         if (connected && !string.IsNullOrWhiteSpace(_settings.ServerUrl))
         {
-            _webView.LoadSession(_settings.ServerUrl!, _settings.AuthToken!);
+            _webView.LoadSession(_settings.ServerUrl, _settings.AuthToken);
         }
 
         if (_pendingViewChat is { } chatTitle)
