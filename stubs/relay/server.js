@@ -173,10 +173,9 @@ const commands = {
   'command:queue_follow_up'(data) {
     const text = String(data.text || '').trim();
     if (!text) return 'Follow-up text is empty';
-    state.followUpQueue = state.followUpQueue || { count: 0, items: [], options: [{ id: 'send-now', label: 'Send now' }] };
-    const items = state.followUpQueue.items;
-    items.push({ id: `q${nextMessageId++}`, index: items.length, text });
-    state.followUpQueue.count = items.length;
+    const queue = state.followUpQueue || { count: 0, items: [], options: [{ id: 'send-now', label: 'Send now' }] };
+    const items = [...queue.items, { id: `q${nextMessageId++}`, index: queue.items.length, text }];
+    state.followUpQueue = { ...queue, count: items.length, items }; // a new object, so changed() sees it against its snapshot
   },
   'command:approve'() {
     if (!pending) return 'Nothing to approve';
