@@ -57,7 +57,7 @@ public sealed class QrScannerForm : Form
         if (!_capture.IsOpened())
         {
             MessageBox.Show(this, "No webcam found. Use manual pairing code instead.", "Camera", MessageBoxButtons.OK, MessageBoxIcon.Information);
-            DialogResult = DialogResult.Cancel;
+            Load += (_, _) => DialogResult = DialogResult.Cancel;
             _timer = new System.Windows.Forms.Timer();
             return;
         }

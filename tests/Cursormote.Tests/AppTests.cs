@@ -53,10 +53,19 @@ public sealed class AppTests(RelayFixture relay)
     [Fact]
     public void ScannedQrPairsAndConnects()
     {
-        Environment.SetEnvironmentVariable("CURSORMOTE_CAMERA_IMAGE", relay.QrPath);
         try
         {
             using var app = new RunningApp(() => new MainForm(new SettingsStore()));
+            var scanWithoutWebcam = Task.Run(() => app.OnUi(() =>
+            {
+                RunningApp.Find<Button>(app.Form).First(b => b.Text == "Scan QR to Start").PerformClick();
+                return true;
+            }));
+            RelayFixture.WaitFor(() => app.OnUi(() => OpenForm("Camera")) is not null, "the no-webcam message");
+            app.Click(app.OnUi(() => OpenForm("Camera")!), "OK");
+            RelayFixture.WaitFor(() => scanWithoutWebcam.IsCompleted, "the scanner to close without a webcam");
+
+            Environment.SetEnvironmentVariable("CURSORMOTE_CAMERA_IMAGE", relay.QrPath);
             app.Click(app.Form, "Scan QR to Start");
             app.WaitForOutput(SocketConnected);
             Assert.Equal(relay.Host, SettingsStore.Load().ServerUrl);
@@ -104,6 +113,8 @@ public sealed class AppTests(RelayFixture relay)
     }
 
     private static IEnumerable<Form> Toasts() => Application.OpenForms.Cast<Form>().Where(f => f.Text == "Cursormote notification");
+
+    private static Form? OpenForm(string text) => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == text);
 
     private static Form Toast(RunningApp app) => app.OnUi(() => Toasts().Last());
 }
