@@ -73,6 +73,7 @@ public sealed class ConnectPanel : UserControl
         {
             ForeColor = Color.IndianRed,
             AutoSize = false,
+            Width = 320,
             Height = 48,
             TextAlign = ContentAlignment.TopCenter
         };
@@ -82,6 +83,7 @@ public sealed class ConnectPanel : UserControl
             Text = "On the host PC: run scripts\\start-all.bat\nThen scan the QR code that appears",
             ForeColor = Color.FromArgb(128, 128, 128),
             AutoSize = false,
+            Width = 320,
             Height = 56,
             TextAlign = ContentAlignment.TopCenter
         };

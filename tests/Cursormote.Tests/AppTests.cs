@@ -18,6 +18,13 @@ public sealed class AppTests(RelayFixture relay)
     [Fact]
     public void PairLinkConnectsAndThePageGetsStateAndAcksUntilItDisconnects()
     {
+        using (var refused = new RunningApp(() => new MainForm(new SettingsStore(), $"curzordroid://pair?host={relay.Host}&code=000000")))
+        {
+            Label? PairingError() => RunningApp.Find<Label>(refused.Form).SingleOrDefault(l => l.Visible && l.Text == "Invalid pairing code");
+            RelayFixture.WaitFor(() => refused.OnUi(PairingError) is not null, "the pairing error");
+            Assert.True(refused.OnUi(() => PairingError()!.PreferredWidth <= PairingError()!.Width), "the pairing error is clipped");
+        }
+
         using var app = new RunningApp(() => new MainForm(new SettingsStore(), $"curzordroid://pair?host={relay.Host}&code={RelayFixture.Code}"));
         app.WaitForOutput(SocketConnected);
         app.WaitForOutput(NativeState);
